@@ -256,6 +256,6 @@ public sealed class AdbService
     }
 
     /// <summary>adb shell argümanları cihaz kabuğunda birleştirilir; yolu tek tırnakla koru.</summary>
-    private static string ShellQuote(string value)
+    internal static string ShellQuote(string value)
         => value is null ? value! : "'" + value.Replace("'", "'\\''") + "'";
 }

@@ -75,7 +75,7 @@ public sealed class ContactsService
                 // below follows.
                 if (r != null) return r;
             }
-            catch (Exception ex) { log?.Invoke("Yardımcı uygulama hatası: " + ex.Message); }
+            catch (Exception ex) when (ex is not OperationCanceledException) { log?.Invoke("Yardımcı uygulama hatası: " + ex.Message); }
         }
 
         // Xiaomi-family devices get MIUI-specific advice; all others get the generic USB-mode
@@ -129,9 +129,9 @@ public sealed class ContactsService
             if (pullFile != null) await pullFile(HelperOutput);
             else { var pr = await _adb.PullAsync(serial, HelperOutput, Path.GetDirectoryName(localVcfPath)!, ct); if (!pr.Ok) return null; }
 
-            // A pull into the folder may keep the device file name instead of the requested one,
-            // so that name is tried next to the requested path.
-            var local = File.Exists(localVcfPath) ? localVcfPath : Path.Combine(Path.GetDirectoryName(localVcfPath)!, "tattoo_contacts.vcf");
+            // adb pull into the folder keeps the device file name, so that fresh copy is read, never an
+            // earlier backup at the requested path; a caller's own pull may write the requested path.
+            var local = pullFile != null && File.Exists(localVcfPath) ? localVcfPath : Path.Combine(Path.GetDirectoryName(localVcfPath)!, "tattoo_contacts.vcf");
             var content = File.Exists(local) ? File.ReadAllText(local) : "";
             if (string.IsNullOrEmpty(content)) return null;
             // Copies into the requested path so callers always find the result at localVcfPath.
@@ -145,10 +145,11 @@ public sealed class ContactsService
         finally
         {
             // Her durumda geçici dosyayı ve yardımcı uygulamayı KALDIR.
-            try { await _adb.RemoveRemoteAsync(serial, HelperOutput, ct); } catch { }
+            // The caller's token may have fired already, so the cleanup runs without it.
+            try { await _adb.RemoveRemoteAsync(serial, HelperOutput, CancellationToken.None); } catch { }
             // Cleanup errors are swallowed so they cannot replace the result or exception from the
             // try block; the uninstall runs even when reading failed.
-            try { await _adb.UninstallAsync(serial, HelperPackage, ct); } catch { }
+            try { await _adb.UninstallAsync(serial, HelperPackage, CancellationToken.None); } catch { }
             log("Yardımcı uygulama kaldırıldı, geçici dosya temizlendi.");
         }
     }
@@ -160,7 +161,7 @@ public sealed class ContactsService
     public async Task<(bool ok, string? how, List<ImportAttempt> attempts)> ImportVcardAsync(
         string serial, string devicePath, CancellationToken ct = default)
     {
-        var file = "file://" + devicePath;
+        var file = AdbService.ShellQuote("file://" + devicePath);
         var attempts = new List<ImportAttempt>();
 
         // 1) cmd package resolve-activity ile cihazın bu VIEW isteği için gerçekten hangi
@@ -257,6 +258,7 @@ public sealed class ContactsService
     {
         Directory.CreateDirectory(destFolder);
         var dest = Path.Combine(destFolder, "contacts.vcf");
+        File.Delete(dest); // a copy from an earlier pull must not pass for this one
         var r = await _adb.PullAsync(serial, deviceVcf, dest, ct);
         // A failed pull is ignored if the target file still appeared; otherwise a copy named after
         // the device file is looked for.

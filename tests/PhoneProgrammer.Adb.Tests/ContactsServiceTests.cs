@@ -61,6 +61,7 @@ public sealed class ContactsServiceTests : IDisposable
     {
         _phones.Add("redmi", ("props", Redmi), ("contacts", ThreeContacts), ("contacts-denied", ""));
         var vcf = Path.Combine(_out, "book.vcf");
+        File.WriteAllText(vcf, "BEGIN:VCARD\nVERSION:3.0\nFN:Eski Kayıt\nEND:VCARD\n"); // an earlier backup at the same path
         var log = new List<string>();
 
         var r = await _contacts.PullAsync("redmi", Path.Combine(ToolScan.OwnToolsDir, "contactshelper.apk"), vcf, null, log.Add);
@@ -70,6 +71,20 @@ public sealed class ContactsServiceTests : IDisposable
         Assert.DoesNotContain(ContactsService.HelperPackage, (await _adb.ListPackagesAsync("redmi")).Select(p => p.PackageName));
         Assert.Equal(-1, await _adb.RemoteFileSizeAsync("redmi", "/sdcard/Download/tattoo_contacts.vcf"));
         Assert.Equal(new[] { "Rehber yardımcısı geçici olarak kuruluyor…", "Yardımcı uygulama kaldırıldı, geçici dosya temizlendi." }, log);
+    }
+
+    [Fact]
+    public async Task PullAsync_CancelledWhileWaitingStillRemovesHelper()
+    {
+        // An empty book: the helper writes an empty file, so the wait for its output runs until the token fires.
+        _phones.Add("redmi", ("props", Redmi), ("contacts-denied", ""));
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+
+        await Record.ExceptionAsync(() => _contacts.PullAsync("redmi", Path.Combine(ToolScan.OwnToolsDir, "contactshelper.apk"),
+            Path.Combine(_out, "book.vcf"), null, ct: cts.Token));
+
+        Assert.DoesNotContain(ContactsService.HelperPackage, (await _adb.ListPackagesAsync("redmi")).Select(p => p.PackageName));
+        Assert.Equal(-1, await _adb.RemoteFileSizeAsync("redmi", "/sdcard/Download/tattoo_contacts.vcf"));
     }
 
     [Fact]
@@ -157,6 +172,6 @@ public sealed class ContactsServiceTests : IDisposable
         var dest = Path.Combine(_out, "pulled");
 
         Assert.Equal((true, 2, Path.Combine(dest, "contacts.vcf")), await _contacts.PullVcfAsync("samsung", "/sdcard/Download/export.vcf", dest));
-        Assert.Equal((false, 0, (string?)null), await _contacts.PullVcfAsync("samsung", "/sdcard/Download/none.vcf", Path.Combine(_out, "none")));
+        Assert.Equal((false, 0, (string?)null), await _contacts.PullVcfAsync("samsung", "/sdcard/Download/none.vcf", dest));
     }
 }
