@@ -59,9 +59,10 @@ public sealed class IosService
         try
         {
             p.Start();
-            // Start draining stdout before waiting, so a full pipe buffer cannot stall irecovery
+            // Start draining both streams before waiting, so a full pipe buffer cannot stall irecovery
             // and turn every query into a timeout.
             var reading = p.StandardOutput.ReadToEndAsync(ct);
+            _ = p.StandardError.ReadToEndAsync(ct);
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // Six-second cap on the whole query; on timeout the process tree is killed and an
             // empty dict is returned.
@@ -98,7 +99,9 @@ public sealed class IosService
         using var p = new Process { StartInfo = psi };
         p.Start();
         var outTask = p.StandardOutput.ReadToEndAsync(ct);
-        await p.WaitForExitAsync(ct);
+        _ = p.StandardError.ReadToEndAsync(ct);
+        try { await p.WaitForExitAsync(ct); }
+        catch (OperationCanceledException) { try { p.Kill(true); } catch { } throw; }
         return await outTask;
     }
 
