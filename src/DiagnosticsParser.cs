@@ -58,7 +58,7 @@ public static class DiagnosticsParser
         return new BatteryInfo
         {
             Level = Int("level"),
-            TemperatureC = temp > 0 ? temp / 10.0 : null,
+            TemperatureC = temp != 0 ? temp / 10.0 : null,
             VoltageMv = Int("voltage"),
             // BatteryManager.EXTRA_CURRENT_NOW mikroamper
             CurrentMa = currentUa != 0 ? currentUa / 1000 : null,
