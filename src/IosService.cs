@@ -1,10 +1,7 @@
 using System.Diagnostics;
 using PhoneProgrammer.Core.Tracing;
-using System.Runtime.CompilerServices;
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 
 namespace PhoneProgrammer.Adb;
 
@@ -109,9 +106,9 @@ public sealed class IosService
     public async Task<IReadOnlyList<string>> ListUdidsAsync(CancellationToken ct = default)
     {
         if (!IsReady) return Array.Empty<string>();
-        var out_ = await RunAsync(IdeviceIdPath!, new[] { "-l" }, ct);
+        var output = await RunAsync(IdeviceIdPath!, new[] { "-l" }, ct);
         // The extra length check drops lines that were only whitespace, such as a lone '\r'.
-        return out_.Split('\n', StringSplitOptions.RemoveEmptyEntries)
+        return output.Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .Select(x => x.Trim())
             .Where(x => x.Length > 0)
             .ToList();
@@ -128,8 +125,8 @@ public sealed class IosService
         var args = new List<string> { "-u", udid };
         // Without a domain the full default dump is read.
         if (domain != null) { args.Add("-q"); args.Add(domain); }
-        var out_ = await RunAsync(IdeviceInfoPath!, args, ct);
-        foreach (var l in out_.Split('\n'))
+        var output = await RunAsync(IdeviceInfoPath!, args, ct);
+        foreach (var l in output.Split('\n'))
         {
             var i = l.IndexOf(':');
             if (i > 0) dict[l[..i].Trim()] = l[(i + 1)..].Trim();
@@ -152,7 +149,7 @@ public sealed class IosService
             // Takes the first match and only the leading integer digits, so <real>3.7</real> reads
             // as 3; a value outside the int range gives null.
             var m = Regex.Match(xml, "<key>" + key + "</key>\\s*<(?:integer|real)>(-?\\d+)");
-            return m.Success && int.TryParse(m.Groups[1].Value, out var v) ? v : (int?)null;
+            return m.Success && int.TryParse(m.Groups[1].Value, out var v) ? v : null;
         }
         return (Key("AppleRawMaxCapacity"), Key("DesignCapacity"), Key("CycleCount"), Key("AppleRawBatteryVoltage"));
     }
