@@ -30,12 +30,12 @@ public sealed class AdbService
             if (!string.IsNullOrWhiteSpace(p)) candidates.Add(p);
         }
         Add(Path.Combine(AppContext.BaseDirectory, "platform-tools", "adb.exe"));
-        Add(Path.Combine(AppContext.BaseDirectory, "adb.exe"));            // AI: aracın kendi çıktısı (self-contained)
+        Add(Path.Combine(AppContext.BaseDirectory, "adb.exe"));            // aracın kendi çıktısı (self-contained)
         Add(Path.Combine(ToolScan.OwnToolsDir, "platform-tools", "adb.exe"));
         Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Desktop", "adb", "adb.exe"));
         Add(Path.Combine(Environment.GetEnvironmentVariable("ANDROID_HOME") ?? "", "platform-tools", "adb.exe"));
         Add(Path.Combine(Environment.GetEnvironmentVariable("LOCALAPPDATA") ?? "", "Android", "Sdk", "platform-tools", "adb.exe"));
-        Add(@"C:\platform-tools\adb.exe");   // AI: bilinen kurulum yolu
+        Add(@"C:\platform-tools\adb.exe");   // bilinen kurulum yolu
 
         // The first existing candidate wins, so copies next to the app or in its tools folder take
         // priority over SDK installs.
@@ -89,7 +89,7 @@ public sealed class AdbService
             try { await p.WaitForExitAsync(cts.Token); }
             catch
             {
-                try { if (!p.HasExited) p.Kill(true); } catch { }  // AI: asılı start-server kalmasın
+                try { if (!p.HasExited) p.Kill(true); } catch { }  // asılı start-server kalmasın
             }
         }
         catch { }
@@ -191,7 +191,7 @@ public sealed class AdbService
     public async Task<IReadOnlyList<PackageInfo>> ListPackagesAsync(string serial, bool thirdPartyOnly = true, CancellationToken ct = default)
     {
         var args = new List<string> { "-s", serial, "shell", "pm", "list", "packages" };
-        if (thirdPartyOnly) args.Add("-3");   // AI: only 3rd-party (system apps hidden)
+        if (thirdPartyOnly) args.Add("-3");   // only 3rd-party (system apps hidden)
         var r = await RunAsync(args, ct);
         // Only lines of the form package:name are kept, with the prefix removed.
         return r.StdOut
@@ -214,8 +214,8 @@ public sealed class AdbService
     public Task<AdbResult> ContentQueryAsync(string serial, string uri, string? projection = null, CancellationToken ct = default)
     {
         var args = new List<string> { "-s", serial, "shell", "content", "query", "--uri", uri };
-        if (!string.IsNullOrWhiteSpace(projection)) { args.Add("--projection"); args.Add(projection!); }
-        return RunAsync(args.ToArray(), ct);
+        if (!string.IsNullOrWhiteSpace(projection)) { args.Add("--projection"); args.Add(projection); }
+        return RunAsync(args, ct);
     }
 
     public async Task<string> GetPropAsync(string serial, string key, CancellationToken ct = default)
